@@ -1,0 +1,19 @@
+using System;
+
+namespace LorveDor.Installer.Installer;
+
+/// <summary>
+/// Wraps the process environment, so arguments and folders can be faked in tests.
+/// </summary>
+public class EnvironmentProvider : IEnvironmentProvider
+{
+    public string[] GetCommandLineArgs()
+    {
+        return global::System.Environment.GetCommandLineArgs();
+    }
+
+    public string GetFolderPath(global::System.Environment.SpecialFolder folder)
+    {
+        return global::System.Environment.GetFolderPath(folder);
+    }
+}

@@ -1,0 +1,19 @@
+using LorveDor.Installer.Pixels;
+
+namespace LorveDor.Installer.Installer;
+
+/// <summary>
+/// Every outcome carries a progress pixel, so telemetry is reported on success, failure and cancel
+/// alike.
+/// </summary>
+public abstract record InstallationResult(ProgressPixel Progress)
+{
+    public record
+        Succeeded(ProgressPixel Progress) : InstallationResult(Progress);
+
+    public record
+        Failed(ProgressPixel Progress, int ErrorCode) : InstallationResult(Progress);
+
+    public record
+        Cancelled(ProgressPixel Progress) : InstallationResult(Progress);
+}

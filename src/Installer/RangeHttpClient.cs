@@ -1,0 +1,39 @@
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
+using LorveDor.Installer.Config;
+using LorveDor.Installer.Http;
+
+namespace LorveDor.Installer.Installer;
+
+public class RangeHttpClient : IRangeHttpClient
+{
+    private readonly IAppConfiguration configuration;
+
+    public RangeHttpClient(IAppConfiguration configuration)
+    {
+        this.configuration = configuration;
+    }
+    public async Task<long> GetTotalLengthAsync(string url, CancellationToken cancellationToken = default)
+    {
+        // A new client for every call, disposed at the end.
+        using var httpClient = HttpClientFactory.Create(configuration);
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        // Requests only bytes 0–2. A 206 reply's Content-Range "bytes 0-2/total" then yields the
+        // full size without downloading the body.
+        request.Headers.Range = new RangeHeaderValue(0, 2);
+
+        // Returns after the headers arrive, so the body is not buffered.
+        using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+
+        if (response.IsSuccessStatusCode && response.Content.Headers.ContentRange.HasLength && response.Content.Headers.ContentRange.Length.HasValue)
+        {
+            return response.Content.Headers.ContentRange.Length.Value;
+        }
+
+        // Also reached when the server reports the total length as unknown ("*").
+        return -1;
+    }
+}
