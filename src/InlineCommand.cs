@@ -16,13 +16,18 @@ namespace LorveDor.Installer
             this.action = action;
         }
 
-        public event EventHandler CanExecuteChanged;
+#pragma warning disable CS0067 // The event 'InlineCommand.CanExecuteChanged' is never used
+        /// <summary>
+        /// Never raised, because CanExecute never changes.
+        /// </summary>
+        public event EventHandler? CanExecuteChanged;
+#pragma warning restore CS0067 // The event 'InlineCommand.CanExecuteChanged' is never used
 
-        public bool CanExecute(object parameter) => true;
+        public bool CanExecute(object? parameter) => true;
 
         /// <summary>
         /// The parameter is ignored. A null action fails only when the command executes.
         /// </summary>
-        public void Execute(object parameter) => action();
+        public void Execute(object? parameter) => action();
     }
 }

@@ -12,6 +12,8 @@ namespace LorveDor.Installer
 
         public X86DeprecationView(IX86DeprecationViewModel viewModel, IThemeProvider themeProvider)
         {
+            // The view model is held for the lifetime of the window; the link command below
+            // captures it too.
             this.viewModel = viewModel;
             InitializeComponent();
 
@@ -24,11 +26,14 @@ namespace LorveDor.Installer
             TitleLabel.Content = viewModel.TitleText;
             DismissButton.Content = viewModel.DismissText;
             // links in the message text open the help page
+            // The link command is set before the formatted text, so links created while parsing
+            // the message can pick it up.
             TextBlockHelper.SetLinkCommand(MessageTextBlock, new InlineCommand(viewModel.OpenHelpPage));
             TextBlockHelper.SetTextWithFormatting(MessageTextBlock, viewModel.MessageText);
 
             // Runs on Loaded rather than in the constructor, once the window exists and the button
-            // can take focus.
+            // can take focus. Rounded corners need the native window handle; focusing the dismiss
+            // button lets Enter or Space close the notice at once.
             Loaded += (_, _) =>
             {
                 DwmHelper.ApplyRoundedCorners(this);

@@ -11,6 +11,8 @@ namespace LorveDor.Installer.Controls
     /// <summary>
     /// Draws the current frame of a LottieAnimation with SkiaSharp into a WriteableBitmap. While
     /// IsPlaying is true and the control is loaded, a DispatcherTimer advances Position.
+    /// A UI element that renders Lottie animations, oversampled to match
+    /// the running DPI for crisp vector output.
     /// </summary>
     public class LottiePlayer : FrameworkElement
     {
@@ -164,6 +166,8 @@ namespace LorveDor.Installer.Controls
                     null);
             }
             // scaleX and scaleY now change meaning, from DPI scale to animation-to-pixel scale.
+            // From this point they hold the stretch factors for the animation, no longer the DPI
+            // factors used for the bitmap.
             ComputeStretchScale(imageInfo.Width, imageInfo.Height, out scaleX, out scaleY);
             // The back buffer must stay locked while Skia writes into it. AddDirtyRect followed by
             // Unlock publishes the new pixels.
@@ -174,6 +178,8 @@ namespace LorveDor.Installer.Controls
                 bitmap.BackBufferStride))
             {
                 SKCanvas canvas = skSurface.Canvas;
+                // The Skia surface wraps the bitmap's memory directly, so its color type and
+                // premultiplied alpha must match Pbgra32 for the bytes to read correctly.
                 // Clearing to transparent means a missing or invalid animation leaves an empty
                 // frame instead of the previous one.
                 canvas.Clear();
@@ -195,6 +201,7 @@ namespace LorveDor.Installer.Controls
                 skSize.Height));
             bitmap.Unlock();
             // Drawn at layout size, so the device-pixel bitmap maps one-to-one onto screen pixels.
+            // Position is a fraction of the animation, 0.0 to 1.0, as kept by OnTimerTick.
             context.DrawImage(bitmap, new Rect(0, 0, ActualWidth, ActualHeight));
         }
 
@@ -204,6 +211,8 @@ namespace LorveDor.Installer.Controls
             {
                 return;
             }
+            // Any value other than a LottieAnimation, including null, is wrapped in a new
+            // LottieAnimation, so animation is non-null after any Source change.
             // Replacing Source does not reset timing; only StartPlaying sets startPosition and
             // startedTime.
             player.animation = e.NewValue as LottieAnimation ?? new LottieAnimation
@@ -232,7 +241,8 @@ namespace LorveDor.Installer.Controls
         /// <summary>
         /// Converts animation units to bitmap pixels according to Stretch; a null animation or None
         /// gives 1. For a 300x150 view over a 100x100 animation, Uniform gives 1.5, UniformToFill
-        /// gives 3, and Fill gives 3 and 1.5.
+        /// gives 3, and Fill gives 3 and 1.5. Example: a 200x100 animation
+        /// in a 400x400 view gives Fill 2x4, Uniform 2x2, UniformToFill 4x4.
         /// </summary>
         private void ComputeStretchScale(int viewWidth, int viewHeight, out double sx, out double sy)
         {

@@ -1,19 +1,17 @@
-namespace LorveDor.Installer.Experiment;
+using LorveDor.Installer.Pixels;
 
-public enum ExperimentName
-{
-    ButtonlessInstall,
-}
-
-public static class ExperimentNameExtensions
+#nullable enable
+namespace LorveDor.Installer.Experiment
 {
     /// <summary>
-    /// Keys are used in file names and pixel parameters. A new experiment needs a case here, or
-    /// this throws.
+    /// A set of all available experiments.
     /// </summary>
-    public static string ToStorageKey(this ExperimentName name) => name switch
+    public enum ExperimentName
     {
-        ExperimentName.ButtonlessInstall => "buttonless_install",
-        _ => throw new ArgumentOutOfRangeException(nameof(name)),
-    };
+        /// <summary>
+        /// This is the only experiment defined, so every manager and store call currently receives
+        /// this value.
+        /// </summary>
+        ButtonlessInstall
+    }
 }

@@ -22,9 +22,10 @@ public static class HttpClientFactory
 
     public static HttpClient Create(IAppConfiguration appConfiguration)
     {
-        // Every client built here reuses the one handler held by the configuration. Each request
-        // carries a fixed User-Agent and the product version.
-        return new HttpClient(appConfiguration.HttpClientHandler)
+        // Every client built here reuses the one handler held by the configuration, and disposing
+        // a client leaves it open for the others. Each request carries a fixed User-Agent and the
+        // product version.
+        return new HttpClient(appConfiguration.HttpClientHandler, disposeHandler: false)
         {
             DefaultRequestHeaders =
             {

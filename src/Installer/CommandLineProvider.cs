@@ -1,54 +1,71 @@
 using System;
+using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
 namespace LorveDor.Installer.Installer;
 
 /// <summary>
+/// Parses options that have the form name=value. An option without "=" is never found.
 /// Reads options written as "name=value"; a bare "name" with no "=" is never matched.
 /// </summary>
 public static class CommandLineProvider
 {
-    public static bool TryGetCommandLineParameter(string[] args, string name, out string value)
-    {
-        var prefix = name + "=";
-        // Prefix match ignores case, and the first matching argument wins when an option is
-        // repeated.
-        var param = args.FirstOrDefault(x => x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+    /// <summary>
+    /// The environment variable that names the UI language when --locale is not given.
+    /// </summary>
+    public const string LanguageEnvironmentVariable = "DDG_LANG";
 
-        if (param != null)
+    public static bool TryGetCommandLineParameter(string[] args, string name, [NotNullWhen(true)] out string? value)
+    {
+        var prefix = $"{name}=";
+
+        // The name match ignores case, but the value is returned as given. When an option is
+        // repeated, the first occurrence wins.
+        var arg = args.FirstOrDefault(x => x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+        if (arg is not null)
         {
             // Value may be empty, as in "--locale=".
-            value = param[prefix.Length..];
+            value = arg.Substring(prefix.Length);
             return true;
         }
 
         value = null;
         return false;
     }
-    public static bool TryGetCommandLineParameter(string name, out string value) => TryGetCommandLineParameter(Environment.GetCommandLineArgs(), name, out value);
+
+    public static bool TryGetCommandLineParameter(string name, [NotNullWhen(true)] out string? value)
+    {
+        return TryGetCommandLineParameter(global::System.Environment.GetCommandLineArgs(), name, out value);
+    }
 
     /// <summary>
     /// Only a value that bool.TryParse reads as true enables the flag; "1" or "yes" do not.
     /// </summary>
-    public static bool IsFlagEnabled(string[] args, string name) => TryGetCommandLineParameter(args, name, out var value) && bool.TryParse(value, out var result) && result;
-    public static bool IsFlagEnabled(string name) => IsFlagEnabled(Environment.GetCommandLineArgs(), name);
+    public static bool IsFlagEnabled(string[] args, string name)
+    {
+        // The flag is on only for a parseable "true", in any case. A bare name, a missing option
+        // or another value all read as false.
+        return TryGetCommandLineParameter(args, name, out var value) && bool.TryParse(value, out var result) && result;
+    }
+
+    public static bool IsFlagEnabled(string name)
+    {
+        return IsFlagEnabled(global::System.Environment.GetCommandLineArgs(), name);
+    }
 
     /// <summary>
+    /// Picks the UI language in priority order:
+    /// 1) explicit --locale provided by the caller,
+    /// 2) the language environment variable <paramref name="environmentLanguage"/>,
+    /// 3) the current language <paramref name="currentLanguage"/>.
     /// Precedence: a non-blank --locale, then the environment language, then the current language.
     /// </summary>
-    public static string ResolveLanguageTag(string[] args, string environmentLanguage, string currentLanguage)
+    public static string ResolveLanguageTag(string[] args, string? environmentLanguage, string currentLanguage)
     {
-        if (TryGetCommandLineParameter(args, "--locale", out var language) && !string.IsNullOrWhiteSpace(language))
-        {
-            return language;
-        }
-        else if (!string.IsNullOrWhiteSpace(environmentLanguage))
-        {
-            return environmentLanguage;
-        }
-        else
-        {
-            return currentLanguage;
-        }
+        // An empty or whitespace-only --locale= falls through to the OS language, as if the option
+        // were absent.
+        return TryGetCommandLineParameter(args, "--locale", out var locale) && !string.IsNullOrWhiteSpace(locale)
+            ? locale
+            : (string.IsNullOrWhiteSpace(environmentLanguage) ? currentLanguage : environmentLanguage);
     }
 }

@@ -4,7 +4,8 @@ namespace LorveDor.Installer.Installer
 {
     /// <summary>
     /// Closed set of install outcomes, each carrying the pixel to report. Only Failed adds an error
-    /// code.
+    /// code. Every outcome carries a progress pixel, so telemetry is reported on success, failure
+    /// and cancel alike.
     /// </summary>
     public abstract record InstallationResult(ProgressPixel Progress)
     {

@@ -38,6 +38,13 @@ public sealed partial class MsixInstallerService : IMsixInstallerService
         this.appInstallerLocation = configuration.AppInstallerLocation;
     }
 
+    /// <summary>
+    /// Installs a package from the given URL, ensuring that a new version of the app is installed each time.
+    /// </summary>
+    /// <param name="appInstallerUrl">The URL of the AppInstaller file to download.</param>
+    /// <param name="bundleUrl">The URL of the MSIX bundle used for direct-install downloads.</param>
+    /// <param name="cancellationToken">A token to allow cancellation of the installation task.</param>
+    /// <returns>A task that represents the asynchronous installation operation.</returns>
     public async Task<InstallationResult> InstallPackageAsync(string appInstallerUrl, string bundleUrl, CancellationToken cancellationToken)
     {
         // This is declared outside the try so the catch blocks can still report the direct-install
@@ -53,7 +60,9 @@ public sealed partial class MsixInstallerService : IMsixInstallerService
                 return await InstallOverrideBundleAsync(bundleUrl, cancellationToken).ConfigureAwait(false);
             }
 
-            // Progress continues from the current percentage instead of restarting at zero.
+            // The experiment always runs before the AppInstaller file. Any result other than
+            // Installed falls through to the file path, and that result is still recorded in
+            // the pixel. Progress continues from the current percentage instead of restarting at zero.
             directInstallResult = await directInstallExperiment.RunAsync(appInstallerUrl, bundleUrl, currentProgressPercentage, UpdateProgress, cancellationToken).ConfigureAwait(false);
 
             if (directInstallResult == DirectInstallResult.Installed)
@@ -71,6 +80,8 @@ public sealed partial class MsixInstallerService : IMsixInstallerService
                 return new Succeeded(new ProgressPixel(AppState.Installed, 100, null, -1L, CreateDirectInstallParameter(directInstallResult)));
             }
 
+            // If the install finished unregistered but the token was cancelled, this reports
+            // Cancelled rather than Failed.
             cancellationToken.ThrowIfCancellationRequested();
             if (!string.IsNullOrEmpty(deploymentResult.ErrorText) || deploymentResult.ExtendedErrorCode != null)
             {
@@ -124,6 +135,8 @@ public sealed partial class MsixInstallerService : IMsixInstallerService
 
     /// <summary>
     /// The awaits use ConfigureAwait(false), so subscribers may be invoked off the UI thread.
+    /// The percentage is stored before the event is raised, so later phases and error results
+    /// start from the last value sent to subscribers.
     /// </summary>
     private void UpdateProgress(uint percentage)
     {

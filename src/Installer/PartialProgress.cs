@@ -3,6 +3,7 @@ using Windows.Management.Deployment;
 
 namespace LorveDor.Installer.Installer;
 /// <summary>
+/// Progress class that maps the 0–100 progress of MSIX installation to a given range.
 /// Maps a 0–100 percentage onto the range from fromProgress to toProgress.
 /// </summary>
 public class PartialProgress : Progress<DeploymentProgress>, IProgress<uint>
@@ -18,6 +19,9 @@ public class PartialProgress : Progress<DeploymentProgress>, IProgress<uint>
         this.onProgressChanged = onProgressChanged;
     }
 
+    /// <summary>
+    /// Installer progress arrives as 0–100 and is rescaled in the same way as direct reports.
+    /// </summary>
     protected override void OnReport(DeploymentProgress value)
     {
         // Deployment percentages arrive through Progress<T>, so they are posted to the context
@@ -28,6 +32,7 @@ public class PartialProgress : Progress<DeploymentProgress>, IProgress<uint>
     public void Report(uint value)
     {
         // Example: from 40 to 80, 50% gives 40 + 50*40/100 = 60. Integer division truncates.
+        // The value is not clamped, so an input above 100 goes past toProgress.
         var effectiveProgress = fromProgress + (value * (toProgress - fromProgress) / 100);
         onProgressChanged(effectiveProgress);
     }

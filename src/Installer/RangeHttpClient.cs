@@ -15,6 +15,11 @@ public class RangeHttpClient : IRangeHttpClient
     {
         this.configuration = configuration;
     }
+
+    /// <summary>
+    /// A GET for the first three bytes returns the total size in Content-Range without downloading
+    /// the file.
+    /// </summary>
     public async Task<long> GetTotalLengthAsync(string url, CancellationToken cancellationToken = default)
     {
         // A new client for every call, disposed at the end.
@@ -28,11 +33,14 @@ public class RangeHttpClient : IRangeHttpClient
         // Returns after the headers arrive, so the body is not buffered.
         using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
 
+        // A 200 reply from a server that ignores ranges has no Content-Range. That header is null
+        // here, and the property access throws.
         if (response.IsSuccessStatusCode && response.Content.Headers.ContentRange.HasLength && response.Content.Headers.ContentRange.Length.HasValue)
         {
             return response.Content.Headers.ContentRange.Length.Value;
         }
 
+        // A non-success status, or a range with no known total, returns -1.
         // Also reached when the server reports the total length as unknown ("*").
         return -1;
     }

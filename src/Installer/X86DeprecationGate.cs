@@ -1,9 +1,14 @@
-namespace LorveDor.Installer.Installer;
-
+using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Pixels;
+using LorveDor.Installer.Pixels;
 
+namespace LorveDor.Installer.Installer;
+
+/// <summary>
+/// Blocks installs on x86 for OS builds at or above 19041, and reports failures of the architecture
+/// check.
+/// </summary>
 public class X86DeprecationGate : IX86DeprecationGate
 {
     private const string ClassName = nameof(X86DeprecationGate);
@@ -18,23 +23,31 @@ public class X86DeprecationGate : IX86DeprecationGate
     }
 
     /// <summary>
+    /// Returns whether the installer run should refuse the install: on Windows
+    /// 10.0.19041 or later, the install is refused when the OS architecture is x86.
     /// Only x86 on Windows 10 build 19041 or later is refused. Older builds, x64 and Arm64 always
     /// continue.
     /// </summary>
     public bool ShouldRefuseInstall()
     {
-        // Only relevant on Windows 10 build 19041 and later.
-        if (this.operatingSystemProvider.Version < new Version(10, 0, 19041, 0))
-            return false;
+        // Builds below 10.0.19041 are never refused, whatever their architecture.
+        if (operatingSystemProvider.Version < new Version("10.0.19041.0")) return false;
 
         try
         {
-            return this.operatingSystemProvider.Architecture == Architecture.X86;
+            // Roslyn will complain about this check, when building for both ARM64 and x64 - unless we suppress the warning:
+#pragma warning disable CA1416 // Validate platform compatibility (check done above)
+            return operatingSystemProvider.Architecture == Architecture.X86;
+#pragma warning restore CA1416 // Validate platform compatibility
         }
-        catch (Exception ex)
+        catch (Exception e)
         {
-            Trace.WriteLine($"Architecture check failed, continuing to the installer: {ex}", "LorveDor-Installer-LorveDor.exe-X86DeprecationGate");
-            this.pixelService.SendPixelAsync(ProgressPixel.WithException(ex, AppState.ArchitectureCheckFailed, 0u)).FireAndForgetSafe();
+            // Fail open: report the failure and continue with the install.
+            Trace.WriteLine(
+                $"Architecture check failed, continuing to the installer: {e}",
+                $"{ProgressFile.ClassName}-{ClassName}");
+            pixelService.SendPixelAsync(ProgressPixel.WithException(e, AppState.ArchitectureCheckFailed, 0))
+                .FireAndForgetSafe();
             return false;
         }
     }

@@ -1,17 +1,33 @@
-namespace LorveDor.Installer.Launch;
-
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Threading;
-using Installer;
-using Microsoft.Win32;
-using Pixels;
+using LorveDor.Installer.Installer;
+using LorveDor.Installer.Pixels;
 using Windows.Management.Deployment;
-using Logger = Installer.Logger;
 
+namespace LorveDor.Installer.Launch;
+
+/// <summary>
+/// Launches the newest installed browser package through its app execution alias. A browser that is
+/// already running gets a warm start with no splash; otherwise a cold start waits for the browser
+/// window. Every outcome is reported as a pixel before it is returned.
+/// </summary>
 public class LaunchService : ILaunchService
 {
+#pragma warning disable IDE0060 // Remove unused parameter
+
     private const string ClassName = nameof(LaunchService);
+#pragma warning restore IDE0060 // Remove unused parameter
+
+    private static string DirectDownloadAppPackageName => "LorveDor.DesktopBrowser";
+
+    /// <summary>
+    /// Upper bound on how long a cold start waits for the browser window before it reports a
+    /// timeout.
+    /// </summary>
     private const int WindowTimeoutMs = 30000;
 
     private readonly IPackageManager packageManager;
@@ -34,36 +50,57 @@ public class LaunchService : ILaunchService
         this.pixelService = pixelService;
     }
 
-    private static string DirectDownloadAppPackageName => "LorveDor.DesktopBrowser";
-
+    /// <summary>
+    /// Gets the direct-download package name pattern: the package name up to
+    /// and including the '_' before the publisher id.
+    /// </summary>
     private static string GetPackageNamePattern()
     {
         // Package name pattern without publisher ID hash (e.g., "LorveDor.DesktopBrowser_" from "LorveDor.DesktopBrowser_ya2fgkz3nks94")
         // The publisher ID hash can vary between stores, so we only match on package name
-        const string fullPattern = "LorveDor.DesktopBrowser_ya2fgkz3nks94";
-        int underscoreIndex = fullPattern.IndexOf('_');
-        return underscoreIndex > 0 ? fullPattern.Substring(0, underscoreIndex + 1) : fullPattern;
+        // The prefix is cut at the first '_', so "Name_publisher" becomes "Name_". Running
+        // processes are then matched against their install path with that prefix, whatever the
+        // package version is.
+        var packageName = "LorveDor.DesktopBrowser_ya2fgkz3nks94";
+        var index = packageName.IndexOf('_');
+        if (index > 0)
+        {
+            return packageName.Substring(0, index + 1);
+        }
+
+        return packageName;
     }
 
+    /// <summary>
+    /// Returns the highest installed version as "Major.Minor.Build.Revision", or null when no main
+    /// package with this name is installed for the current user.
+    /// </summary>
     public string? GetLatestInstalledAppOrDefault()
     {
-        return this.packageManager
-            .FindPackagesForUserWithPackageTypes(string.Empty, "LorveDor.DesktopBrowser_ya2fgkz3nks94", PackageTypes.Main)
-            .Where(p => p.Name == DirectDownloadAppPackageName)
+        var packageNameBase = DirectDownloadAppPackageName;
+        var packageFamilyName = "LorveDor.DesktopBrowser_ya2fgkz3nks94";
+
+        // get versions of all packages matching packageName
+        var versions = packageManager.FindPackagesForUserWithPackageTypes(string.Empty, packageFamilyName, PackageTypes.Main)
+            .Where(p => p.Name == packageNameBase)
             .Select(p => p.Version)
             .OrderBy(key => key)
             .Select(version => $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}")
-            .LastOrDefault();
+            .ToArray();
+
+        // The versions are sorted in ascending order before they are formatted, so the last entry
+        // is the newest. Ordering the formatted strings instead would put "10" before "9".
+        return versions.LastOrDefault();
     }
 
     public async Task<LaunchResult> LaunchWithSplashAsync(string? extraArguments = null, bool postInstall = false)
     {
-        return await this.LaunchCoreAsync(extraArguments, () => this.splashViewFactory.Create(postInstall));
+        return await LaunchCoreAsync(extraArguments, createSplash: () => splashViewFactory.Create(postInstall));
     }
 
     public Task<LaunchResult> LaunchAndWaitAsync(string? extraArguments = null)
     {
-        return this.LaunchCoreAsync(extraArguments, createSplash: null);
+        return LaunchCoreAsync(extraArguments, createSplash: null);
     }
 
     /// <summary>
@@ -73,17 +110,20 @@ public class LaunchService : ILaunchService
     private async Task<LaunchResult> LaunchCoreAsync(string? extraArguments, Func<ISplashView>? createSplash)
     {
         ISplashView? splash = null;
-        SplashTimer? splashTimer = null;
+        // Disposing the timer stops a pending splash, so a launch that finishes within the delay
+        // never shows it.
+        using var splashTimer = new SplashTimer();
 
         try
         {
-            string packageNamePattern = GetPackageNamePattern();
-            string? version = this.GetLatestInstalledAppOrDefault();
+            var packageNamePattern = GetPackageNamePattern();
+            var version = GetLatestInstalledAppOrDefault();
 
-            // Check if browser is already running (warm start)
-            if (this.startProcess.IsBrowserAlreadyRunning(packageNamePattern))
+            // A running browser only needs to be brought to the front. It skips the splash and the
+            // window wait entirely.
+            if (startProcess.IsBrowserAlreadyRunning(packageNamePattern))
             {
-                return this.HandleWarmStart(extraArguments, version);
+                return HandleWarmStart(extraArguments, version);
             }
 
             // Only create and show splash when we actually need to wait for browser startup
@@ -91,141 +131,176 @@ public class LaunchService : ILaunchService
             if (createSplash is not null)
             {
                 splash = createSplash();
-                splashTimer = new SplashTimer();
                 splashTimer.Start(splash);
             }
 
-            // The splash appears only after the timer's delay. If the cold start ends sooner, the
-            // timer is stopped in finally and the splash is never shown.
-            return await this.HandleColdStart(extraArguments, version, packageNamePattern, splash);
+            return await HandleColdStart(extraArguments, version, packageNamePattern, splash);
         }
-        catch (Exception ex)
+        catch (Exception e)
         {
-            Log($"Failed: {ex.Message}");
+            Log($"Failed: {e.Message}");
 
-            // Create splash if it wasn't created yet
-            if (splash == null)
-                splash = createSplash?.Invoke();
-
+            // If the failure happened before a splash was created, one is created here only so
+            // that the error can be shown. A launch without a splash stays silent.
+            splash ??= createSplash?.Invoke();
             ShowSplashWithError(splash);
-            return this.SendAndReturn(new LaunchResult.Failed(ProgressPixel.WithException(ex, AppState.LaunchFailed)));
-        }
-        finally
-        {
-            // This stops a pending show, so a launch that fails or succeeds within the delay never
-            // shows the splash from the timer.
-            splashTimer?.Dispose();
+
+            return SendAndReturn(new LaunchResult.Failed(
+                ProgressPixel.WithException(e, AppState.LaunchFailed, 100)));
         }
     }
 
     private LaunchResult HandleWarmStart(string? extraArguments, string? version)
     {
-        string packageNamePattern = GetPackageNamePattern();
-
+        var launchingNamePattern = GetPackageNamePattern();
         // Bring the existing browser to front
-        this.startProcess.BringWindowToFront(packageNamePattern);
+        startProcess.BringWindowToFront(launchingNamePattern);
 
-        // Start the bootstrapper silently to handle any downloads/updates
-        string exeFileName = this.GetMsixAliasPath();
-        // This is empty when no proxy was given, and CombineArguments then drops it.
-        string proxyArgument = this.GetProxyArgument();
-        string warmStartParts = CombineArguments(extraArguments, proxyArgument);
+        // Start bootstrapper with proxy settings so it can detect the browser
+        // is already running and exit quickly.
+        var exeFileName = GetMsixAliasPath();
+        // Launch timing ticks are passed only on a cold start. The warm path forwards only the
+        // caller's arguments and the proxy setting.
+        var arguments = CombineArguments(extraArguments, GetProxyArgument());
 
-        ProcessStartInfo processInfo = new ProcessStartInfo
-        {
-            FileName = exeFileName,
-            Arguments = warmStartParts,
-            UseShellExecute = false
-        };
-
-        using Process? process = this.startProcess.Start(processInfo);
-
-        if (process == null)
-        {
-            Log("Warm start - bootstrapper failed to start");
-            return this.SendAndReturn(new LaunchResult.Failed(new ProgressPixel(AppState.LaunchFailed_NoProcess)));
-        }
-
-        Log("Warm start - bootstrapper started, no splash needed");
-
-        return this.SendAndReturn(new LaunchResult.Succeeded(exeFileName, new ProgressPixel(AppState.Launched, Version: version)));
-    }
-
-    private async Task<LaunchResult> HandleColdStart(string? extraArguments, string? version, string packageNamePattern, ISplashView? splash)
-    {
-        // Get this process's start time to pass to bootstrapper for accurate timing measurement
-        var processStartTicks = Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks;
-        Log("Cold start");
-
-        // Estimate when the splash window will actually be visible on the user's screen.
-        // The caller shows the splash after a delay, so the user perceives the splash
-        // appearing ~500ms later than we can witness in this method.
-        // NOTE: Keep SplashDelayMs in sync with SplashTimer.DelayMs below.
-        const int SplashDelayMs = 500;
-        DateTime splashShownTicks = DateTime.UtcNow.AddMilliseconds(SplashDelayMs);
-        string ticksArguments = splash != null
-            ? $"--launcher-start-ticks={processStartTicks} --splash-shown-ticks={splashShownTicks.Ticks}"
-            : $"--launcher-start-ticks={processStartTicks}";
-
-        string proxyArgument = this.GetProxyArgument();
-        string arguments = CombineArguments(ticksArguments, extraArguments, proxyArgument);
-
-        string exeFileName = this.GetMsixAliasPath();
-        using Process? bootstrapperProcess = this.startProcess.Start(new ProcessStartInfo
+        // The process handle is disposed straight away. The launcher does not wait for the
+        // bootstrapper to exit.
+        using var bootstrapperProcess = startProcess.Start(new ProcessStartInfo
         {
             FileName = exeFileName,
             Arguments = arguments,
             UseShellExecute = false
         });
 
-        if (bootstrapperProcess == null)
+        if (bootstrapperProcess is null)
         {
-            Log("Bootstrapper process is null");
-            ShowSplashWithError(splash);
-            return this.SendAndReturn(new LaunchResult.Failed(new ProgressPixel(AppState.LaunchFailed_NoProcess)));
+            Log("Warm start - bootstrapper failed to start");
+            return SendAndReturn(new LaunchResult.Failed(new ProgressPixel(AppState.LaunchFailed_NoProcess, 100)));
         }
 
-        Log($"Bootstrapper started with PID {bootstrapperProcess.Id}");
-
-        // Wait for browser window to appear (30 second timeout)
-        bool windowAppeared = await Task.Run(() => this.startProcess.WaitForBrowserWindow(packageNamePattern, WindowTimeoutMs));
-
-        if (!windowAppeared)
-        {
-            Log("Browser window never appeared");
-            ShowSplashWithError(splash);
-            return this.SendAndReturn(new LaunchResult.Failed(new ProgressPixel(AppState.LaunchFailed_Timeout)));
-        }
-
-        this.startProcess.BringWindowToFront(packageNamePattern);
-        TryCloseSplash(splash);
-        Log("Returning success");
-
-        return this.SendAndReturn(new LaunchResult.Succeeded(exeFileName, new ProgressPixel(AppState.Launched, Version: version)));
+        Log("Warm start - bootstrapper started, no splash needed");
+        return SendAndReturn(new LaunchResult.Succeeded(exeFileName, new ProgressPixel(AppState.Launched, 100, version)));
     }
 
-    private static void Log(string message) => Logger.Log(message, ClassName);
+    private async Task<LaunchResult> HandleColdStart(string? extraArguments, string? version, string packageNamePattern, ISplashView? splash)
+    {
+        // Get this process's start time to pass to bootstrapper for accurate timing measurement
+        // The ticks are UTC, so the browser can compare them with its own clock whatever the local
+        // time zone is.
+        var launcherStartTimeUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime();
+        Log("Cold start");
+
+        // We estimate when the splash will render (current time + 500ms for
+        // the dispatcher) rather than measuring it from inside WPF.
+        var splashShownTimeUtc = DateTime.UtcNow.AddMilliseconds(SplashTimer.DelayMs);
+
+        // Without a splash only the launcher start time is passed.
+        var ticksArgument = splash is not null
+            ? $"--launcher-start-ticks={launcherStartTimeUtc.Ticks} --splash-shown-ticks={splashShownTimeUtc.Ticks}"
+            : $"--launcher-start-ticks={launcherStartTimeUtc.Ticks}";
+        var arguments = CombineArguments(ticksArgument, extraArguments, GetProxyArgument());
+        var exeFileName = GetMsixAliasPath();
+
+        var bootstrapperProcess = startProcess.Start(new ProcessStartInfo
+        {
+            FileName = exeFileName,
+            Arguments = arguments,
+            UseShellExecute = false
+        });
+
+        try
+        {
+            if (bootstrapperProcess is null)
+            {
+                Log("Bootstrapper process is null");
+                ShowSplashWithError(splash);
+                return SendAndReturn(new LaunchResult.Failed(new ProgressPixel(AppState.LaunchFailed_NoProcess, 100)));
+            }
+
+            Log($"Bootstrapper started with PID {bootstrapperProcess.Id}");
+
+            // Wait for browser window to appear (30 second timeout)
+            // Run the wait + activation loop off the UI thread so the splash
+            // can animate while we wait for the browser window to appear.
+            var windowFound = await Task.Run(() =>
+                startProcess.WaitForBrowserWindow(packageNamePattern, WindowTimeoutMs));
+
+            if (!windowFound)
+            {
+                Log("Browser window never appeared");
+                ShowSplashWithError(splash);
+                return SendAndReturn(new LaunchResult.Failed(new ProgressPixel(AppState.LaunchFailed_Timeout, 100)));
+            }
+
+            startProcess.BringWindowToFront(packageNamePattern);
+
+            // The splash may not have opened yet if the window appeared within the delay;
+            // TryCloseSplash tolerates that case.
+            TryCloseSplash(splash);
+            Log("Returning success");
+            return SendAndReturn(new LaunchResult.Succeeded(exeFileName, new ProgressPixel(AppState.Launched, 100, version)));
+        }
+        finally
+        {
+            // The handle is disposed on every path, including the early failure returns.
+            bootstrapperProcess?.Dispose();
+        }
+    }
 
     /// <summary>
-    /// Pixel failures never change the result, and the result is returned before the send
-    /// completes.
+    /// Dispatcher-backed timer that delays splash display so fast launches
+    /// don't flash the splash on screen. Disposing stops the timer if the
+    /// launch finishes before it fires.
+    /// </summary>
+    private sealed class SplashTimer : IDisposable
+    {
+        internal const int DelayMs = 500;
+        private DispatcherTimer? timer;
+
+        /// <summary>
+        /// The splash is shown only once, on the first tick. The handler stops the timer first, so
+        /// the splash cannot be shown twice.
+        /// </summary>
+        public void Start(ISplashView splash)
+        {
+            timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(DelayMs) };
+            timer.Tick += (_, _) =>
+            {
+                timer.Stop();
+                splash.Show();
+                Log("Splash shown (after delay)");
+            };
+            timer.Start();
+        }
+
+        public void Dispose()
+        {
+            timer?.Stop();
+        }
+    }
+
+    private static void Log(string message)
+    {
+        Debug.WriteLine(message, $"{ProgressFile.ClassName}-{ClassName}");
+    }
+
+    /// <summary>
+    /// The pixel send is not awaited, so a slow or failing pixel request never delays or fails the
+    /// launch.
     /// </summary>
     private LaunchResult SendAndReturn(LaunchResult result)
     {
-        // Fire-and-forget pixel send - don't block on network
-        this.pixelService.SendPixelAsync(result.Progress).FireAndForgetSafe();
+        // Fire and forget - don't block the launch
+        pixelService.SendPixelAsync(result.Progress).FireAndForgetSafe();
         return result;
     }
 
     /// <summary>
-    /// Null and blank parts are skipped. For example, ("a", null, "", "b") gives "a b".
+    /// Null, empty or whitespace parts are dropped, so a missing option adds no stray spaces.
+    /// For example, ("a", null, "", "b") gives "a b".
     /// </summary>
-    private static string CombineArguments(params string?[] parts)
-    {
-        return string.Join(" ", from p in parts
-                                where !string.IsNullOrWhiteSpace(p)
-                                select p).Trim();
-    }
+    private static string CombineArguments(params string?[] parts) =>
+        string.Join(" ", parts.Where(p => !string.IsNullOrWhiteSpace(p))).Trim();
 
     /// <summary>
     /// Show comes first because the timer may not have fired yet, and the error must appear on a
@@ -233,76 +308,57 @@ public class LaunchService : ILaunchService
     /// </summary>
     private static void ShowSplashWithError(ISplashView? splash)
     {
-        if (splash == null) return;
+        if (splash is null)
+        {
+            return;
+        }
+
         splash.Show();
         splash.ShowError();
     }
 
     private static void TryCloseSplash(ISplashView? splash)
     {
-        if (splash == null) return;
+        if (splash is null)
+        {
+            return;
+        }
+
         try
         {
             splash.Close();
         }
         catch (InvalidOperationException)
         {
-            // Splash already closed by user, ignore
+            // not opened yet
         }
     }
 
+    /// <summary>
+    /// Returns an empty string when the launcher was given no --proxy-server, and CombineArguments
+    /// then drops it.
+    /// </summary>
     private string GetProxyArgument()
     {
-        if (CommandLineProvider.TryGetCommandLineParameter(this.environmentProvider.GetCommandLineArgs(), "--proxy-server", out string proxyValue))
+        if (!CommandLineProvider.TryGetCommandLineParameter(
+            environmentProvider.GetCommandLineArgs(),
+            "--proxy-server",
+            out var proxyServer))
         {
-            return $"--proxy-server={proxyValue}";
+            return string.Empty;
         }
 
-        return string.Empty;
+        return $"--proxy-server={proxyServer}";
     }
 
     /// <summary>
     /// Gets the path to the MSIX alias for LorveDor.
+    /// This is the per-user app execution alias path. It works only while the package is installed
+    /// and registers that alias.
     /// </summary>
-    /// <returns>The path to the MSIX alias.</returns>
     private string GetMsixAliasPath()
     {
-        return Path.Combine(
-            this.environmentProvider.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Microsoft",
-            "WindowsApps",
-            "LorveDor.exe");
-    }
-
-    /// <summary>
-    /// Wraps a 500ms delay + splash show. Disposing cancels the pending show if the task
-    /// completes within the delay window (splash never appears). If the task is slow,
-    /// the timer has already fired and the splash is visible - the catch block then
-    /// calls ShowError on the already-shown splash.
-    /// NOTE: Keep DelayMs in sync with SplashDelayMs in HandleColdStart above.
-    /// </summary>
-    private sealed class SplashTimer : IDisposable
-    {
-        internal const int DelayMs = 500;
-        private DispatcherTimer? timer;
-
-        public void Start(ISplashView splash)
-        {
-            this.timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(DelayMs) };
-            // The timer is stopped first so each Start shows the splash at most once.
-            this.timer.Tick += (_, _) =>
-            {
-                this.timer.Stop();
-                splash.Show();
-                Log("Splash shown (after delay)");
-            };
-            this.timer.Start();
-        }
-
-        /// <summary>
-        /// The timer is null when Start was never called. Stopping it only cancels a pending show
-        /// and does not close a splash that is already visible.
-        /// </summary>
-        public void Dispose() => this.timer?.Stop();
+        var localFolder = environmentProvider.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData);
+        return Path.Combine(localFolder, "Microsoft", "WindowsApps", "LorveDor.exe");
     }
 }

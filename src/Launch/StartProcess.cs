@@ -1,13 +1,16 @@
-namespace LorveDor.Installer.Launch;
-
+using System;
 using System.Diagnostics;
 using System.Management;
 using System.Threading;
 
+namespace LorveDor.Installer.Launch;
+
 internal class StartProcess : IStartProcess
 {
+    /// <summary>
+    /// Limit on waiting for the browser's message loop before its window is restored.
+    /// </summary>
     private const int MillisecondsTimeout = 30000;
-    private const int SwRestore = 9;
 
     /// <summary>
     /// Returns false when no matching process has a main window. The wait for input idle can block
@@ -15,47 +18,62 @@ internal class StartProcess : IStartProcess
     /// </summary>
     public bool BringWindowToFront(string packageNamePattern)
     {
-        using Process? browserProcess = GetBrowserProcess(packageNamePattern);
+        using var process = GetBrowserProcess(packageNamePattern);
+        if (process is null) return false;
 
-        if (browserProcess == null)
-            return false;
-
-        browserProcess.WaitForInputIdle(MillisecondsTimeout);
-        Native.ShowWindowAsync(browserProcess.MainWindowHandle, SwRestore);
-        Native.SetForegroundWindow(browserProcess.MainWindowHandle);
+        // The call waits at most 30 s. Its return value is ignored, so the window is still raised
+        // if the process never goes idle.
+        process.WaitForInputIdle(MillisecondsTimeout);
+        // 9 = SW_RESTORE
+        Native.ShowWindowAsync(process.MainWindowHandle, 9);
+        Native.SetForegroundWindow(process.MainWindowHandle);
         return true;
     }
 
+    /// <summary>
+    /// Checks whether a browser from the target path is already running.
+    /// Disposes the temporary Process object after checking.
+    /// </summary>
     public bool IsBrowserAlreadyRunning(string packageNamePattern)
     {
-        using Process? browserProcess = GetBrowserProcess(packageNamePattern);
-        return browserProcess != null;
+        using var process = GetBrowserProcess(packageNamePattern);
+        return process is not null;
     }
 
     /// <summary>
-    /// Elapsed time counts only the sleeps, not the time spent in the WMI query, so the real wait
-    /// can exceed timeoutMs. A timeout of zero or less returns false without checking.
+    /// Polls until the browser process has a main window or the timeout elapses.
+    /// Disposes intermediate Process objects while polling.
+    /// A timeout of zero or less returns false without checking.
     /// </summary>
     public bool WaitForBrowserWindow(string packageNamePattern, int timeoutMs)
     {
-        int elapsed = 0;
-        const int pollIntervalMs = 100;
+        // Elapsed time is counted in 100 ms steps rather than measured, so the time each WMI query
+        // takes adds to the real wait.
+        var elapsed = 0;
 
         while (elapsed < timeoutMs)
         {
-            using Process? browserProcess = GetBrowserProcess(packageNamePattern);
-            if (browserProcess != null)
-                return true;
+            using var process = GetBrowserProcess(packageNamePattern);
+            // The match is returned only to prove that the process exists. It is disposed at once
+            // by the using declaration.
+            if (process is not null) return true;
 
-            elapsed += pollIntervalMs;
-            Thread.Sleep(pollIntervalMs);
+            Thread.Sleep(100);
+            elapsed += 100;
         }
 
         return false;
     }
 
     /// <summary>
-    /// Gets the browser process matching the package name pattern that has a main window.
+    /// Finds a running LorveDor.exe whose process path contains the given
+    /// package name pattern and has a main window.
+    ///
+    /// Uses WMI to enumerate all LorveDor.exe processes and check their
+    /// paths. Avoids Process.HasExited which throws Win32Exception for
+    /// processes owned by other users/sessions.
+    ///
+    /// Caller must dispose the returned Process.
     /// Uses WMI to find the process by executable path.
     /// </summary>
     private static Process? GetBrowserProcess(string packageNamePattern)
@@ -63,27 +81,27 @@ internal class StartProcess : IStartProcess
         try
         {
             // Search for LorveDor processes by name (avoids fetching all processes on the system)
-            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+            using var searcher = new ManagementObjectSearcher(
                 "SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE Name = 'LorveDor.exe'");
-
-            using ManagementObjectCollection processes = searcher.Get();
-
-            foreach (ManagementObject mo in processes)
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
-                using (mo)
+                using (obj)
                 {
-                    string? executablePath = mo["ExecutablePath"]?.ToString();
-                    // This is an ordinal, case-sensitive substring match on the package folder
-                    // prefix.
-                    if (executablePath == null || !executablePath.Contains(packageNamePattern))
+                    var path = obj["ExecutablePath"]?.ToString();
+                    // This is a substring match on the install path. It is how instances from
+                    // other packages that are also named LorveDor.exe get excluded.
+                    if (path is null || !path.Contains(packageNamePattern))
+                    {
                         continue;
+                    }
 
-                    int pid = Convert.ToInt32(mo["ProcessId"]);
-
+                    var processId = Convert.ToInt32(obj["ProcessId"]);
                     try
                     {
-                        Process process = Process.GetProcessById(pid);
-
+                        var process = Process.GetProcessById(processId);
+                        // A process without a main window yet is disposed and skipped, so callers
+                        // see the browser only once it can be brought forward.
                         if (process.MainWindowHandle != IntPtr.Zero)
                         {
                             return process;
@@ -93,13 +111,14 @@ internal class StartProcess : IStartProcess
                     }
                     catch (ArgumentException)
                     {
+                        // process exited
                     }
                 }
             }
         }
         catch (Exception)
         {
-            // If WMI fails for any reason, return null
+            // WMI query failed — return null to treat as "no browser found"
         }
 
         return null;

@@ -1,8 +1,7 @@
-using System.Threading.Tasks;
 using System;
-using LorveDor.Installer.Config;
-using BITSReference10_2;
 using System.Threading;
+using System.Threading.Tasks;
+using BITSReference10_2;
 
 namespace LorveDor.Installer.Installer.BITS
 {
@@ -10,6 +9,8 @@ namespace LorveDor.Installer.Installer.BITS
     {
         public async Task DownloadAsync(string url, string destinationPath, IProgress<uint> progress, CancellationToken cancellationToken)
         {
+            // Dispose always runs, cancelling the BITS job unless it has already completed, failed
+            // or been cancelled.
             // The job name is fixed, so every download appears under the same BITS job name.
             var bitsJob = Factory.CreateJob("DownloadLorveDor", progress);
             try
@@ -27,19 +28,16 @@ namespace LorveDor.Installer.Installer.BITS
 
         public void WarmUp()
         {
-            // This creates one manager on a pool thread ahead of the first download. Failures
-            // return null and are discarded, so WarmUp never throws.
-            Task.Run(() =>
-                     {
-                         try
-                         {
-                             return new BackgroundCopyManager10_2Class();
-                         }
-                         catch
-                         {
-                             return null;
-                         }
-                     });
+            // Fire and forget: making the COM manager early shortens the wait on the first real
+            // download, and any failure is swallowed.
+            _ = Task.Run(() =>
+            {
+                try
+                {
+                    return new BackgroundCopyManager10_2Class();
+                }
+                catch { return null; }
+            });
         }
     }
 }
