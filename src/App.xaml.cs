@@ -57,6 +57,8 @@ public partial class App : Application
         serviceProvider = Module.CreateServiceProvider();
         themeProvider = serviceProvider.GetRequiredService<Themes.IThemeProvider>();
         localizationManager = serviceProvider.GetRequiredService<ILocalizationManager>();
+        // Crashes from here on are reported through the installer's own pixel service.
+        CrashReporting.CrashReporter.Current.PixelService = serviceProvider.GetRequiredService<IPixelService>();
         // Created before any window, so a second copy can give way before showing UI.
         singleInstance = new Controller(InstanceName);
 

@@ -29,7 +29,7 @@ namespace LorveDor.Installer
         int? ErrorCode { get; set; }
 
         /// <summary>
-        /// Gets the progress value for UI display (as a ratio between 0.0 and 1.0).
+        /// Gets the progress value for UI display, from 0 to 100 like CurrentProgress.
         /// </summary>
         double UIProgressValue { get; }
 
@@ -68,6 +68,18 @@ namespace LorveDor.Installer
         /// and should ask the user for confirmation first.
         /// </summary>
         bool RequiresCloseConfirmation { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the view starts the installation by itself once it is
+        /// shown, because no install button is offered (ButtonlessInstall treatment).
+        /// </summary>
+        bool AutoStartInstall { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the window should stay on top while installing, so a
+        /// browser opened by the extension install does not cover it.
+        /// </summary>
+        bool StayOnTopDuringInstall { get; }
 
         /// <summary>
         /// Bypasses 24-hour gates when set (e.g. <c>--force-install</c>).

@@ -26,6 +26,9 @@ namespace LorveDor.Installer
         {
             var serviceCollection = new ServiceCollection();
             serviceCollection.ConfigureServices();
+            // The installer window is registered by concrete type, so the splash factory can find
+            // it among open windows by that type.
+            serviceCollection.AddSingleton<InstallerView2>();
             return serviceCollection.BuildServiceProvider();
         }
 
@@ -92,9 +95,6 @@ namespace LorveDor.Installer
 
             //Views.
             serviceCollection.AddSingleton<IInstallerViewModel, InstallerViewModel>();
-            // The installer window is registered by concrete type, so the splash factory can find
-            // it among open windows by that type.
-            serviceCollection.AddSingleton<InstallerView2>();
 
             return serviceCollection;
         }

@@ -27,7 +27,7 @@ namespace LorveDor.Installer
             this.startProcess = startProcess;
             // Constructing the view model sends the unsupported-architecture event, so each view
             // model built means one event; the send is not awaited.
-            var progress = new ProgressPixel(AppState.UnsupportedArchitecture);
+            var progress = new ProgressPixel(AppState.UnsupportedArchitecture, 0);
             pixelService.SendPixelAsync(progress).FireAndForgetSafe();
         }
 
@@ -41,7 +41,7 @@ namespace LorveDor.Installer
             {
                 var psi = new ProcessStartInfo
                 {
-                    FileName = @"https://help.example/help-pages/browser-on-windows#ending-support-for-x86",
+                    FileName = Config.Constants.X86SupportHelpPageUrl,
                     UseShellExecute = true
                 };
                 // Start may return null when the shell hands the link to an existing process; the
@@ -50,7 +50,7 @@ namespace LorveDor.Installer
             }
             catch (Exception e)
             {
-                pixelService.SendPixelAsync(ProgressPixel.WithException(e, AppState.UnsupportedArchitecture)).FireAndForgetSafe();
+                pixelService.SendPixelAsync(ProgressPixel.WithException(e, AppState.UnsupportedArchitecture, 0)).FireAndForgetSafe();
             }
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using LorveDor.Installer.Experiment;
-using LorveDor.Installer.Utils;
+using LorveDor.Installer.Http;
 
 namespace LorveDor.Installer.Config
 {
@@ -36,6 +36,25 @@ namespace LorveDor.Installer.Config
         /// The {0} placeholder must be filled with string.Format before this is used as a URL.
         /// </summary>
         public const string VCLibFrameworkPackageLocation = "https://aka.ms/Microsoft.VCLibs.{0}.14.00.Desktop.appx";
+
+        /// <summary>
+        /// Only the scheme and host are used; PixelService sets the path of each pixel.
+        /// </summary>
+        public const string PixelEndpoint = "https://improving.browser.example";
+        /// <summary>
+        /// Empty means no channel parameter is sent with the pixels.
+        /// </summary>
+        public const string Channel = "";
+
+        // The search extension offered to other browsers, and where each browser updates it from.
+        public const bool ChromeExtensionInstallEnabled = true;
+        public const bool EdgeExtensionInstallEnabled = true;
+        public const bool FirefoxExtensionInstallEnabled = true;
+        public const string ChromeSearchExtensionId = "bkdgflcldnnnapblkhphbgpggdiikppg";
+        public const string ChromeUpdateEndpoint = "https://clients2.google.com/service/update2/crx";
+        public const string EdgeExtensionId = "caoacbimdbbljakfhgikoodekdnlcgpk";
+        public const string EdgeUpdateEndpoint = "https://edge.microsoft.com/extensionwebstorebase/v1/crx";
+        public const string FirefoxAddonInstallUrl = "https://addons.mozilla.org/firefox/addon/jid1-ZAdIEUB7XOzOJw@jetpack/";
     }
 
     public interface IAppConfiguration
@@ -47,12 +66,64 @@ namespace LorveDor.Installer.Config
         System.Uri PixelEndpoint { get; }
         IReadOnlyCollection<ExperimentName> EnabledExperiments { get; }
         string Channel { get; }
+        bool ChromeExtensionInstallEnabled { get; }
+        bool EdgeExtensionInstallEnabled { get; }
+        bool FirefoxExtensionInstallEnabled { get; }
+        string ChromeSearchExtensionId { get; }
+        string ChromeUpdateEndpoint { get; }
+        string EdgeExtensionId { get; }
+        string EdgeUpdateEndpoint { get; }
+        string FirefoxAddonInstallUrl { get; }
+    }
+
+    /// <summary>
+    /// The installer's settings, taken from Constants. The one HttpClientHandler is shared by
+    /// every HttpClient the installer makes.
+    /// </summary>
+    public class AppConfiguration : IAppConfiguration
+    {
+        private readonly Lazy<HttpClientHandler> httpClientHandler = new(HttpClientFactory.Create);
+
+        public AppConfiguration(IVersionInfoProvider versionInfoProvider)
+        {
+            ProductVersion = versionInfoProvider.ProductVersion;
+        }
+
+        public System.Uri AppInstallerLocation { get; } = new($"{Constants.DefaultAppInstallerLocation}/{Constants.DefaultAppInstallerName}");
+        public string MsixOverrideUrl => Constants.MsixOverrideUrl;
+        public HttpClientHandler HttpClientHandler => httpClientHandler.Value;
+        public string ProductVersion { get; }
+        public System.Uri PixelEndpoint { get; } = new(Constants.PixelEndpoint);
+        public IReadOnlyCollection<ExperimentName> EnabledExperiments { get; } = [ExperimentName.ButtonlessInstall];
+        public string Channel => Constants.Channel;
+        public bool ChromeExtensionInstallEnabled => Constants.ChromeExtensionInstallEnabled;
+        public bool EdgeExtensionInstallEnabled => Constants.EdgeExtensionInstallEnabled;
+        public bool FirefoxExtensionInstallEnabled => Constants.FirefoxExtensionInstallEnabled;
+        public string ChromeSearchExtensionId => Constants.ChromeSearchExtensionId;
+        public string ChromeUpdateEndpoint => Constants.ChromeUpdateEndpoint;
+        public string EdgeExtensionId => Constants.EdgeExtensionId;
+        public string EdgeUpdateEndpoint => Constants.EdgeUpdateEndpoint;
+        public string FirefoxAddonInstallUrl => Constants.FirefoxAddonInstallUrl;
     }
 
     public interface IVersionInfoProvider
     {
         string FileVersion { get; }
         string ProductVersion { get; }
+    }
+
+    /// <summary>
+    /// Reads the versions stamped on the installer's own assembly.
+    /// </summary>
+    public class VersionInfoProvider : IVersionInfoProvider
+    {
+        private static readonly System.Reflection.Assembly Assembly = typeof(VersionInfoProvider).Assembly;
+
+        public string FileVersion { get; } = Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyFileVersionAttribute), false)
+            is [System.Reflection.AssemblyFileVersionAttribute file, ..] ? file.Version : string.Empty;
+
+        public string ProductVersion { get; } = Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+            is [System.Reflection.AssemblyInformationalVersionAttribute product, ..] ? product.InformationalVersion : string.Empty;
     }
 
     /// <summary>

@@ -281,4 +281,21 @@ public class Strings {
             return ResourceManager.GetString("InstallErrorExtendedCode", resourceCulture);
         }
     }
+    public static string X86DeprecationTitle {
+        get {
+            return ResourceManager.GetString("X86DeprecationTitle", resourceCulture);
+        }
+    }
+    
+    public static string X86DeprecationMessage {
+        get {
+            return ResourceManager.GetString("X86DeprecationMessage", resourceCulture);
+        }
+    }
+    
+    public static string X86DeprecationDismissButton {
+        get {
+            return ResourceManager.GetString("X86DeprecationDismissButton", resourceCulture);
+        }
+    }
 }

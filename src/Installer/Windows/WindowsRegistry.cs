@@ -94,6 +94,11 @@ public sealed class WindowsRegistryKey : IRegistryKey
     }
 
     /// <summary>
+    /// Writes a value; the key must have been opened writable, as RegistryWriter does.
+    /// </summary>
+    internal void SetValue(string name, object value, RegistryValueKind kind) => key.SetValue(name, value, kind);
+
+    /// <summary>
     /// Disposes the underlying registry key.
     /// </summary>
     public void Dispose()

@@ -1,0 +1,6 @@
+namespace LorveDor.Installer.Installer;
+
+public interface IX86DeprecationGate
+{
+    bool ShouldRefuseInstall();
+}

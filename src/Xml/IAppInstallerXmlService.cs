@@ -1,0 +1,6 @@
+namespace LorveDor.Installer.Xml;
+
+public interface IAppInstallerXmlService
+{
+    Task<AppInstallerResult> GetMsixLocationFromAppInstaller(CancellationToken token);
+}
