@@ -40,6 +40,9 @@ public class DirectInstallExperiment(
             // Without the flag, nothing is downloaded and no pixel is sent.
             if (!IsExperimentEnabled(appInstallerUrl)) return DirectInstallResult.Skipped;
 
+            // The BITS manager is made while the size probe runs, so the download starts sooner.
+            fileDownloader.WarmUp();
+
             // The platform package URL is derived from the bundle name, for example "x.msixbundle"
             // on x64 becomes "x_x64.msix". It assumes the server names its files this way.
             // If the URL lacks ".msixbundle", it stays unchanged.
