@@ -80,11 +80,11 @@ public class LaunchServiceTests
     }
 
     [Theory]
-    [InlineData(true, "--open=url", "--open=url")]
-    [InlineData(false, " ", "{ticks}")]
-    public async Task Without_a_proxy_the_arguments_carry_no_proxy_option_and_no_stray_spaces(bool running, string? extra, string expected)
+    [InlineData(true, false, "--open=url", "--open=url")]
+    [InlineData(false, true, " ", "{ticks} " + Proxy)]
+    public async Task The_arguments_carry_no_empty_proxy_option_and_no_stray_spaces(bool running, bool proxy, string extra, string expected)
     {
-        using var host = Host();
+        using var host = proxy ? Host(Proxy) : Host();
         host.StartProcess.BrowserRunning = running;
 
         await host.Get<ILaunchService>().LaunchAndWaitAsync(extra);
