@@ -891,7 +891,7 @@ namespace LorveDor.Installer
                 if (foundNewer)
                 {
                     // an installed app was found, so installation is skipped
-                // Weight the progress bar jumps if we can skip the install step.
+                    // Weight the progress bar jumps if we can skip the install step.
                     result = result with { Progress = new ProgressPixel(AppState.InstallFound, 10, installedApp, this.stopwatch.ElapsedMilliseconds) };
                     this.UpdateUIAndPixel(result.Progress);
                     result = result with { Progress = new ProgressPixel(AppState.InstallSkipped, 80, installedApp, this.stopwatch.ElapsedMilliseconds) };
@@ -942,13 +942,13 @@ namespace LorveDor.Installer
         }
 
         private void UpdateUIAndPixel(ProgressPixel pixel)
+            // AppState and the crash reporter are updated synchronously before this returns; only
+            // the send continues in the background.
             => _ = this.UpdateUIAndPixelAsync(pixel);
 
         private async Task UpdateUIAndPixelAsync(ProgressPixel pixel)
         {
             this.AppState = pixel.State;
-            // AppState and the crash reporter are updated synchronously before this returns; only
-            // the send continues in the background.
             CrashReporter.Current.LastKnownProgress = pixel;
             await this.SendPixelAsync(pixel).ConfigureAwait(false);
         }
@@ -963,12 +963,12 @@ namespace LorveDor.Installer
         /// </summary>
         private void UpdateUIWithLatestProgress(AppState state)
         {
-            // Resource strings are format strings, where {0} becomes the percentage. Literal
-            // braces must be doubled or Format throws.
             string resourceKey = state.ToString();
             // Idle shows no progress text. A missing resource falls back to the enum name, and {0}
             // in the template receives the current progress.
             string textTemplate = state == AppState.Idle ? string.Empty : (resourceManager.GetString(resourceKey) ?? resourceKey);
+            // Resource strings are format strings, where {0} becomes the percentage. Literal
+            // braces must be doubled or Format throws.
             string progressText = string.Format(textTemplate, this.currentProgress);
             this.UIProgressValue = this.currentProgress;
             // Shows the plain title at 0 or on failure. Otherwise the progress title is formatted

@@ -16,7 +16,7 @@ namespace LorveDor.Installer
         /// </summary>
         private static readonly string languageTag = LorveDor.Installer.Installer.CommandLineProvider.ResolveLanguageTag(
             System.Environment.GetCommandLineArgs(),
-            System.Environment.GetEnvironmentVariable(LorveDor.Installer.Installer.CommandLineProvider.LanguageEnvironmentVariable),
+            System.Environment.GetEnvironmentVariable("DDG_LANG"),
             CultureInfo.CurrentUICulture.IetfLanguageTag);
 
         const string ClassName = nameof(Program);

@@ -8,8 +8,9 @@ namespace LorveDor.Installer.Controls
 {
     /// <summary>
     /// A Lottie animation loaded by the skottie functions that the native libSkiaSharp exports.
-    /// SkiaSharp.Skottie is not used; Program.cs preloads libSkiaSharp so that these P/Invokes
-    /// find it. An animation that could not be loaded is simply not valid: it has an empty Size,
+    /// SkiaSharp.Skottie is not used. The build embeds no native library, so Program.cs's
+    /// extraction returns early and these P/Invokes find libSkiaSharp through SkiaSharp's runtime
+    /// assets. An animation that could not be loaded is simply not valid: it has an empty Size,
     /// a zero Duration and Fps, and Seek and Render do nothing.
     /// </summary>
     public class LottieAnimation : IDisposable

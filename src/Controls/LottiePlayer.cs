@@ -11,8 +11,6 @@ namespace LorveDor.Installer.Controls
     /// <summary>
     /// Draws the current frame of a LottieAnimation with SkiaSharp into a WriteableBitmap. While
     /// IsPlaying is true and the control is loaded, a DispatcherTimer advances Position.
-    /// A UI element that renders Lottie animations, oversampled to match
-    /// the running DPI for crisp vector output.
     /// </summary>
     public class LottiePlayer : FrameworkElement
     {
@@ -187,6 +185,7 @@ namespace LorveDor.Installer.Controls
                 canvas.Save();
                 if (animation?.IsValid == true)
                 {
+                    // Position is a fraction of the animation, 0.0 to 1.0, as kept by OnTimerTick.
                     animation.Seek(Position);
                     animation.Render(canvas, new SKRect(
                         0,
@@ -201,7 +200,6 @@ namespace LorveDor.Installer.Controls
                 skSize.Height));
             bitmap.Unlock();
             // Drawn at layout size, so the device-pixel bitmap maps one-to-one onto screen pixels.
-            // Position is a fraction of the animation, 0.0 to 1.0, as kept by OnTimerTick.
             context.DrawImage(bitmap, new Rect(0, 0, ActualWidth, ActualHeight));
         }
 

@@ -11,7 +11,7 @@ namespace LorveDor.Installer.Experiment
     {
         bool IsEnabled(ExperimentName experiment);
         bool IsEnrolled(ExperimentName experiment);
-        string? GetGroup(ExperimentName experiment);
+        string GetGroup(ExperimentName experiment);
         Pixel GetGroupEnrollmentPixel(ExperimentName experiment);
 
         void EnrichPixel(Pixel pixel);
@@ -25,6 +25,6 @@ namespace LorveDor.Installer.Experiment
         /// <summary>
         /// Replaces the current group assignment for an experiment.
         /// </summary>
-        void SetGroupOverride(ExperimentName experiment, string? group);
+        void SetGroupOverride(ExperimentName experiment, string group);
     }
 }

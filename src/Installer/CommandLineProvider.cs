@@ -1,12 +1,10 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
 namespace LorveDor.Installer.Installer;
 
 /// <summary>
 /// Parses options that have the form name=value. An option without "=" is never found.
-/// Reads options written as "name=value"; a bare "name" with no "=" is never matched.
 /// </summary>
 public static class CommandLineProvider
 {
@@ -15,7 +13,7 @@ public static class CommandLineProvider
     /// </summary>
     public const string LanguageEnvironmentVariable = "DDG_LANG";
 
-    public static bool TryGetCommandLineParameter(string[] args, string name, [NotNullWhen(true)] out string? value)
+    public static bool TryGetCommandLineParameter(string[] args, string name, out string? value)
     {
         var prefix = $"{name}=";
 
@@ -33,7 +31,7 @@ public static class CommandLineProvider
         return false;
     }
 
-    public static bool TryGetCommandLineParameter(string name, [NotNullWhen(true)] out string? value)
+    public static bool TryGetCommandLineParameter(string name, out string? value)
     {
         return TryGetCommandLineParameter(global::System.Environment.GetCommandLineArgs(), name, out value);
     }
@@ -54,10 +52,6 @@ public static class CommandLineProvider
     }
 
     /// <summary>
-    /// Picks the UI language in priority order:
-    /// 1) explicit --locale provided by the caller,
-    /// 2) the language environment variable <paramref name="environmentLanguage"/>,
-    /// 3) the current language <paramref name="currentLanguage"/>.
     /// Precedence: a non-blank --locale, then the environment language, then the current language.
     /// </summary>
     public static string ResolveLanguageTag(string[] args, string? environmentLanguage, string currentLanguage)

@@ -146,7 +146,6 @@ public class DirectInstallExperiment(
         // reported value instead of falling back to 80. Example: if an attempt reached 90, the
         // retry maps onto 90–100.
         var currentProgress = 80u;
-        // Install from the local temp file with retry (4 attempts, linear backoff)
         // Four attempts (0–3). The filter lets the last failure propagate to RunAsync.
         for (int attempt = 0; attempt <= 3; attempt++)
         {
@@ -175,7 +174,6 @@ public class DirectInstallExperiment(
                     throw;
                 }
 
-                // linear backoff
                 // Waits 0, 1 and 2 seconds after attempts 0, 1 and 2. The token also cancels the
                 // wait.
                 await Task.Delay(TimeSpan.FromMilliseconds(1000 * (attempt)), cancellationToken).ConfigureAwait(false);

@@ -8,7 +8,7 @@ namespace LorveDor.Installer.Installer
         /// <summary>
         /// Holds an Exception object, not a numeric code.
         /// </summary>
-        Exception? ExtendedErrorCode { get; }
+        Exception ExtendedErrorCode { get; }
         bool IsRegistered { get; }
     }
 }

@@ -1,12 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using LorveDor.Installer.Config;
-using LorveDor.Installer.Pixels;
-using Windows.System;
 
 namespace LorveDor.Installer.Installer
 {

@@ -3,7 +3,6 @@ using Windows.Management.Deployment;
 
 namespace LorveDor.Installer.Installer;
 /// <summary>
-/// Progress class that maps the 0–100 progress of MSIX installation to a given range.
 /// Maps a 0–100 percentage onto the range from fromProgress to toProgress.
 /// </summary>
 public class PartialProgress : Progress<DeploymentProgress>, IProgress<uint>

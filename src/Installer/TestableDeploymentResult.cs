@@ -16,7 +16,7 @@ public class TestableDeploymentResult : IDeploymentResult
     }
 
     public string ErrorText => deploymentResult.ErrorText;
-    public Exception? ExtendedErrorCode => deploymentResult.ExtendedErrorCode;
+    public Exception ExtendedErrorCode => deploymentResult.ExtendedErrorCode;
 
     public bool IsRegistered => deploymentResult.IsRegistered;
 }

@@ -74,7 +74,6 @@ internal class StartProcess : IStartProcess
     /// processes owned by other users/sessions.
     ///
     /// Caller must dispose the returned Process.
-    /// Uses WMI to find the process by executable path.
     /// </summary>
     private static Process? GetBrowserProcess(string packageNamePattern)
     {

@@ -1,9 +1,10 @@
-namespace LorveDor.Installer.Pixels;
-
-public interface IPixelService
+namespace LorveDor.Installer.Pixels
 {
-    /// <summary>
-    /// Sends the pixel; never throws.
-    /// </summary>
-    Task SendPixelAsync(Pixel pixel);
+    public interface IPixelService
+    {
+        /// <summary>
+        /// Sends the pixel; never throws.
+        /// </summary>
+        Task SendPixelAsync(Pixel pixel);
+    }
 }

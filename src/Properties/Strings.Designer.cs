@@ -281,6 +281,7 @@ public class Strings {
             return ResourceManager.GetString("InstallErrorExtendedCode", resourceCulture);
         }
     }
+    
     public static string X86DeprecationTitle {
         get {
             return ResourceManager.GetString("X86DeprecationTitle", resourceCulture);

@@ -7,7 +7,6 @@ public class BackgroundCopyManager10_2Class
     /// <summary>Makes a suspended download job with no file yet.</summary>
     public void CreateJob(string displayName, BG_JOB_TYPE type, out GUID jobId, out IBackgroundCopyJob job)
     {
-        ArgumentNullException.ThrowIfNull(displayName);
         jobId = new GUID(Guid.NewGuid());
         job = new DownloadJob();
     }

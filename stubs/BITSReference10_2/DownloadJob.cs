@@ -1,7 +1,5 @@
 // Stand-in for the Windows BITS interop, written from the project's calls in src/Installer/BITS:
-// a job that downloads its one file over HTTP into a temporary file next to the destination.
-
-using System.Net;
+// a job that downloads its file over HTTP into a temporary file next to the destination.
 
 namespace BITSReference10_2;
 
@@ -15,9 +13,6 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
     private const int CannotConnect = unchecked((int)0x80072EFD);
     private const int TimedOut = unchecked((int)0x80072EE2);
 
-    // The default no-progress timeout, and the longest one kept.
-    private static readonly TimeSpan LongestTimeout = TimeSpan.FromDays(14);
-
     private readonly object gate = new();
     private BG_JOB_STATE state = BG_JOB_STATE.BG_JOB_STATE_SUSPENDED;
     private Uri? remote;
@@ -25,7 +20,7 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
     private string? tempPath;
     private ulong bytesTotal;
     private ulong bytesTransferred;
-    private TimeSpan noProgressTimeout = LongestTimeout;
+    private TimeSpan noProgressTimeout = Timeout.InfiniteTimeSpan;
     private IBackgroundCopyCallback? callback;
     private uint notifyFlags;
     private CancellationTokenSource? transferCancellation;
@@ -33,21 +28,10 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
 
     public void AddFile(string remoteUrl, string localName)
     {
-        var uri = new Uri(remoteUrl, UriKind.Absolute);
-        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
-        {
-            throw new ArgumentException("Only http and https URLs can be downloaded.", nameof(remoteUrl));
-        }
-
         var fullPath = Path.GetFullPath(localName);
         lock (gate)
         {
-            if (remote is not null)
-            {
-                throw new NotSupportedException("This stand-in downloads one file per job.");
-            }
-
-            remote = uri;
+            remote = new Uri(remoteUrl, UriKind.Absolute);
             localPath = fullPath;
             tempPath = Path.Combine(Path.GetDirectoryName(fullPath)!, $"~{Path.GetFileName(fullPath)}.{Guid.NewGuid():N}.tmp");
         }
@@ -57,7 +41,7 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
 
     public void SetNoProgressTimeout(uint seconds)
     {
-        lock (gate) noProgressTimeout = TimeSpan.FromSeconds(Math.Min(seconds, LongestTimeout.TotalSeconds));
+        lock (gate) noProgressTimeout = TimeSpan.FromSeconds(seconds);
     }
 
     public void SetMinimumRetryDelay(uint seconds) { }
@@ -90,25 +74,9 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
     {
         lock (gate)
         {
-            if (state is BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED or BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
-            {
-                throw new InvalidOperationException($"A job in state {state} cannot be resumed.");
-            }
-
-            if (state is not (BG_JOB_STATE.BG_JOB_STATE_SUSPENDED or BG_JOB_STATE.BG_JOB_STATE_ERROR))
-            {
-                return; // already running or transferred
-            }
-
-            if (remote is null)
-            {
-                throw new InvalidOperationException("The job has no file to download.");
-            }
-
             state = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
-            bytesTotal = bytesTransferred = 0;
             var cancellation = transferCancellation = new CancellationTokenSource();
-            var (source, temp, timeout) = (remote, tempPath!, noProgressTimeout);
+            var (source, temp, timeout) = (remote!, tempPath!, noProgressTimeout);
             transfer = Task.Run(() => TransferAsync(source, temp, timeout, cancellation.Token));
             _ = NotifyWhenDoneAsync(transfer);
         }
@@ -118,11 +86,6 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
     {
         lock (gate)
         {
-            if (state != BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
-            {
-                throw new InvalidOperationException($"Only a transferred job can be completed; this one is in state {state}.");
-            }
-
             File.Move(tempPath!, localPath!, overwrite: true);
             state = BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED;
         }
@@ -135,11 +98,6 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
         string? temp;
         lock (gate)
         {
-            if (state is BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED or BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
-            {
-                throw new InvalidOperationException($"A job in state {state} cannot be cancelled.");
-            }
-
             state = BG_JOB_STATE.BG_JOB_STATE_CANCELLED;
             (cancellation, running, temp) = (transferCancellation, transfer, tempPath);
         }
@@ -185,7 +143,6 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
                 context = BG_ERROR_CONTEXT.BG_ERROR_CONTEXT_LOCAL_FILE;
                 if (read == 0)
                 {
-                    lock (gate) bytesTotal = bytesTransferred;
                     return null;
                 }
 
@@ -220,34 +177,17 @@ internal sealed class DownloadJob : IBackgroundCopyJob5
             target = (notifyFlags & (error is null ? NotifyTransferred : NotifyError)) != 0 ? callback : null;
         }
 
-        try
+        if (error is null)
         {
-            if (error is null)
-            {
-                target?.JobTransferred(this);
-            }
-            else
-            {
-                target?.JobError(this, error);
-            }
+            target?.JobTransferred(this);
         }
-        catch
+        else
         {
-            // A failing callback leaves the job as it is.
+            target?.JobError(this, error);
         }
     }
 
-    // Like the project's HttpClientFactory, a --proxy-server=host:port argument sets the proxy.
-    private static HttpClient CreateClient()
-    {
-        const string prefix = "--proxy-server=";
-        var proxy = Environment.GetCommandLineArgs()
-            .FirstOrDefault(arg => arg.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))?[prefix.Length..];
-        var handler = string.IsNullOrWhiteSpace(proxy)
-            ? new HttpClientHandler()
-            : new HttpClientHandler { Proxy = new WebProxy(proxy), UseProxy = true };
-        return new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
-    }
+    private static HttpClient CreateClient() => new() { Timeout = Timeout.InfiniteTimeSpan };
 
     private sealed class CopyError(BG_ERROR_CONTEXT where, int code) : IBackgroundCopyError
     {

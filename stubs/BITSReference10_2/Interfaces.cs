@@ -5,7 +5,7 @@ namespace BITSReference10_2;
 
 public interface IBackgroundCopyJob
 {
-    /// <summary>Names the one file of the job: an http(s) URL and the local path it ends up at.</summary>
+    /// <summary>Names the file of the job: its URL and the local path it ends up at.</summary>
     void AddFile(string remoteUrl, string localName);
 
     /// <summary>Accepted; the stand-in starts at once whatever the priority.</summary>
@@ -17,7 +17,7 @@ public interface IBackgroundCopyJob
     /// <summary>Accepted; the stand-in does not retry, an error ends the transfer at once.</summary>
     void SetMinimumRetryDelay(uint seconds);
 
-    /// <summary>Starts (or, after an error, restarts) the transfer.</summary>
+    /// <summary>Starts the transfer.</summary>
     void Resume();
 
     /// <summary>Moves the transferred file to its destination; the job is then acknowledged.</summary>

@@ -9,8 +9,6 @@ public readonly struct GUID
     public GUID(Guid value) => Value = value;
 
     public Guid Value { get; }
-
-    public override string ToString() => Value.ToString("B");
 }
 
 public enum BG_JOB_TYPE
