@@ -49,6 +49,11 @@ namespace LorveDor.Installer
         private readonly IExperimentManager experimentManager;
         private CancellationTokenSource? cancellationTokenSource;
         private CancellationTokenSource? fakeProgressCts;
+        /// <summary>
+        /// Guards each compare-and-set of the progress, so the fake loop and real progress
+        /// callbacks on other threads cannot move the bar backwards.
+        /// </summary>
+        private readonly object progressLock = new object();
         private Task<AppInstallerResult>? appInstallerPrefetchTask;
         private AppState appState = AppState.Idle;
         private uint currentProgress;
@@ -926,11 +931,11 @@ namespace LorveDor.Installer
 
             var installResult = await this.installerService.InstallPackageAsync(appInstallerUrl, bundleUrl, cancellationToken);
 
-            // The source is taken and cleared before cancelling, so OnProgressChanged cannot
-            // cancel it again after this point.
-            var cts = this.fakeProgressCts;
-            this.fakeProgressCts = null;
+            // The source is taken and cleared in one step before cancelling, so OnProgressChanged
+            // cannot cancel or dispose it again after this point.
+            var cts = Interlocked.Exchange(ref this.fakeProgressCts, null);
             cts?.Cancel();
+            cts?.Dispose();
 
             // Cleared to null on success, so a code from an earlier failed attempt does not
             // linger.
@@ -1020,9 +1025,12 @@ namespace LorveDor.Installer
                 fake += (FakeProgressCeiling - fake) * FakeProgressDamping;
                 uint candidate = (uint)fake;
                 // Only raises the bar. A lower candidate leaves the real value in place.
-                if (candidate > this.currentProgress)
+                lock (this.progressLock)
                 {
-                    this.CurrentProgress = candidate;
+                    if (candidate > this.currentProgress)
+                    {
+                        this.CurrentProgress = candidate;
+                    }
                 }
             }
         }
@@ -1032,13 +1040,16 @@ namespace LorveDor.Installer
             // Once real progress exceeds the floor, the fake driver is shut off.
             if (progress > DependencyFloorProgress)
             {
-                var cts = this.fakeProgressCts;
-                this.fakeProgressCts = null;
+                var cts = Interlocked.Exchange(ref this.fakeProgressCts, null);
                 cts?.Cancel();
+                cts?.Dispose();
             }
 
             // Never let the bar move backwards.
-            this.CurrentProgress = Math.Max(this.currentProgress, progress);
+            lock (this.progressLock)
+            {
+                this.CurrentProgress = Math.Max(this.currentProgress, progress);
+            }
         }
 
         private void Notify(string propertyName) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

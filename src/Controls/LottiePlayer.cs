@@ -318,9 +318,8 @@ namespace LorveDor.Installer.Controls
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            // With the timer set to null, StartPlaying returns without effect from this point on.
+            // Only stops the timer; OnLoaded starts it again while IsPlaying is true.
             timer?.Stop();
-            timer = null;
         }
 
         private void OnTimerTick(object sender, EventArgs e)
@@ -347,7 +346,9 @@ namespace LorveDor.Installer.Controls
                 if (position >= 1.0)
                 {
                     Position = 1;
-                    StopPlaying();
+                    // Clearing IsPlaying stops the timer through OnIsPlayingChanged, and a later
+                    // true starts it again; SetCurrentValue keeps a binding on IsPlaying.
+                    SetCurrentValue(IsPlayingProperty, false);
                 }
                 else
                 {

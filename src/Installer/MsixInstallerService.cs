@@ -57,7 +57,7 @@ public sealed partial class MsixInstallerService : IMsixInstallerService
             // A configured override URL skips both the experiment and the app-installer fallback.
             if (!string.IsNullOrEmpty(configuration.MsixOverrideUrl))
             {
-                return await InstallOverrideBundleAsync(bundleUrl, cancellationToken).ConfigureAwait(false);
+                return await InstallOverrideBundleAsync(configuration.MsixOverrideUrl, cancellationToken).ConfigureAwait(false);
             }
 
             // The experiment always runs before the AppInstaller file. Any result other than

@@ -34,13 +34,13 @@ public class RangeHttpClient : IRangeHttpClient
         using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
 
         // A 200 reply from a server that ignores ranges has no Content-Range. That header is null
-        // here, and the property access throws.
-        if (response.IsSuccessStatusCode && response.Content.Headers.ContentRange.HasLength && response.Content.Headers.ContentRange.Length.HasValue)
+        // here, and the reply reads as an unknown size.
+        if (response.IsSuccessStatusCode && response.Content.Headers.ContentRange?.HasLength == true && response.Content.Headers.ContentRange.Length.HasValue)
         {
             return response.Content.Headers.ContentRange.Length.Value;
         }
 
-        // A non-success status, or a range with no known total, returns -1.
+        // A non-success status, a reply without a range, or a range with no known total, returns -1.
         // Also reached when the server reports the total length as unknown ("*").
         return -1;
     }

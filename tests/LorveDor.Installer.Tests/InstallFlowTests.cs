@@ -68,6 +68,38 @@ public class InstallFlowTests
         Assert.Contains("DirectInstall=Skipped", (await SentAsync(host, "Installed"))["Installed"]);
     }
 
+    [Fact]
+    public async Task A_failed_BITS_download_fails_the_direct_install_and_falls_back_to_the_appinstaller_file()
+    {
+        using var host = NewHost("?bits=enabled", downloads: false);
+
+        await InstallAsync(host);
+
+        Assert.Empty(host.PackageManager.PackageCalls);
+        Assert.Equal([host.Configuration.AppInstallerLocation], host.PackageManager.AppInstallerFileCalls);
+        Assert.Contains("DirectInstall=Failed", (await SentAsync(host, "DirectInstallFailed", "Installed"))["Installed"]);
+    }
+
+    [Fact]
+    public async Task The_range_probe_reads_a_reply_without_Content_Range_as_an_unknown_size()
+    {
+        using var host = NewHost(ranges: false);
+
+        Assert.Equal(-1, await host.Get<IRangeHttpClient>().GetTotalLengthAsync(new Uri(host.Server.BaseUri, MsixPath).ToString()));
+    }
+
+    [Fact]
+    public async Task A_configured_override_bundle_is_installed_in_place_of_the_manifest_bundle()
+    {
+        using var host = NewHost();
+        host.Configuration.MsixOverrideUrl = $"{host.Server.BaseUri}override.msixbundle";
+
+        await host.Get<IMsixInstallerService>().InstallPackageAsync(host.Configuration.AppInstallerLocation.ToString(), $"{host.Server.BaseUri}browser.msixbundle", default);
+
+        Assert.Equal([new Uri(host.Configuration.MsixOverrideUrl)], host.PackageManager.PackageCalls);
+        Assert.Empty(host.PackageManager.AppInstallerFileCalls);
+    }
+
     [Theory]
     [InlineData(0x80073CF0u, 2, AppState.Installed, null)]
     [InlineData(0x80070005u, 1, AppState.InstallFailed, unchecked((int)0x80070005))]
@@ -130,13 +162,15 @@ public class InstallFlowTests
 
     /// <summary>
     /// Serves the manifest (its own Uri carrying the query), the platform .msix (with or without
-    /// range support) and answers every other request, the pixels among them, with 200.
+    /// range support; without downloads its whole-file GET answers 404) and answers every other
+    /// request, the pixels among them, with 200.
     /// </summary>
-    private static TestHost NewHost(string query = "", bool ranges = true, Action<IServiceCollection>? register = null)
+    private static TestHost NewHost(string query = "", bool ranges = true, Action<IServiceCollection>? register = null, bool downloads = true)
     {
         TestHost? host = null;
         host = new TestHost(
             r => r.Path == "/" + Constants.DefaultAppInstallerName ? LocalResponse.Text(host!.Manifest(query))
+                : r.Path == MsixPath && !downloads && !r.Headers.ContainsKey("range") ? LocalResponse.Text("", 404)
                 : r.Path == MsixPath ? (ranges ? LocalResponse.File(Msix, r) : new LocalResponse(200, Msix))
                 : LocalResponse.Text(""),
             register);

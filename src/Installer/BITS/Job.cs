@@ -71,6 +71,19 @@ namespace LorveDor.Installer.Installer.BITS
                 // exception is discarded here.
                 await progressTask.IgnoreExceptionsAsync().ConfigureAwait(false);
             }
+            catch (OperationCanceledException)
+            {
+                // rethrow the cancelled exception to draw a distinction from errors while
+                // completing the job
+                throw;
+            }
+            catch (Exception e)
+            {
+                // set the given exception unless cancellation caused an exception, and rethrow it so
+                // that a failed download never reads as a finished one
+                taskCompletionSource.TrySetException(e);
+                throw;
+            }
             finally
             {
                 // cancel the progress if still ongoing

@@ -145,15 +145,20 @@ namespace LorveDor.Installer.Themes.Behaviors
         private static Inline HighlightTextFactory(string text, TextBlock textBlock)
         {
             // With a style set, the highlight brush is ignored. The weight is applied in both
-            // branches, and as a local value it overrides any weight the style sets.
+            // branches, and as a local value it overrides any weight the style sets. Without a
+            // brush the run keeps the inherited foreground.
             Style style = TextBlockHelper.GetHighlightStyle(textBlock);
             if (style == null)
             {
                 Run run = new Run(text)
                 {
-                    Foreground = GetHighlightBrush(textBlock),
                     FontWeight = GetHighlightFontWeight(textBlock)
                 };
+                Brush brush = GetHighlightBrush(textBlock);
+                if (brush != null)
+                {
+                    run.Foreground = brush;
+                }
                 return run;
             }
 
@@ -290,7 +295,11 @@ namespace LorveDor.Installer.Themes.Behaviors
                     // The image tag has no text group, so it passes empty text.
                     var text =  groupTypeName == ImageBlockName ? "" : match.Groups[TextGroupName].Value;
                     var expression = generate(text, textBlock);
-                    result.Add(expression);
+                    // One InlineImage can have only one parent, so a repeated image tag adds nothing.
+                    if (!result.Contains(expression))
+                    {
+                        result.Add(expression);
+                    }
                 }
                 else
                 {
